@@ -6,11 +6,8 @@ namespace PnPInstaller
     public static class PnPInstallerDefs
     {
         public const string PROGRAM_NAME = "PnPInstaller";
-        /// <summary>
-        /// The usage line omits the startup path switch, which Init still requires.
-        /// </summary>
         public const string PROGRAM_DESC = "This program is a wrapper for pnputil, it can install, uninstall or repair an INF installation.\n" +
-                                           "PnPInstaller {-i | -u | -r} -f Files -l LogPath [-h]";
+                                           "PnPInstaller {-i | -u | -r} -f Files -l LogPath -s StartupPath [-h]";
         // Command ids
         public const string CMD_INSTALL_ID = "install";
         public const string CMD_REPAIR_ID = "repair";
