@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Collections.Generic;
 using System.Diagnostics;
 using CommonUtils.OsDebugLog;
@@ -185,6 +186,13 @@ namespace PnPInstaller
                     // here; ValidateFiles resolves it later. Entries with other extensions are
                     // silently skipped.
                     m_infs.Add(file);
+                }
+                else if (string.Compare(System.IO.Path.GetExtension(file), ".zip", true, CultureInfo.InvariantCulture) == 0)
+                {
+                    // A ZIP is extracted into a new temp folder, which is then searched like a folder.
+                    string extractPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+                    ZipFile.ExtractToDirectory(file, extractPath);
+                    m_infs.AddRange(m_fileSystem.GetFilesFromDirectory(extractPath, "*.inf", SearchOption.AllDirectories));
                 }
             }
 

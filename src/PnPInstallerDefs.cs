@@ -33,9 +33,6 @@ namespace PnPInstaller
         public const string CMD_INSTALL_DESC = "Install INF";
         public const string CMD_REPAIR_DESC = "Repair INF";
         public const string CMD_UNINSTALL_DESC = "Uninstall INF";
-        /// <summary>
-        /// ZIP files are listed here but the installer only collects .inf files and folders.
-        /// </summary>
         public const string CMD_FILES_DESC = "INF files / Directories that contain INFs / ZIPs that contain INFs";
         public const string CMD_LOG_PATH_DESC = "Path to log file";
         public const string CMD_STARTUP_PATH_DESC = "Working directory";
