@@ -204,7 +204,6 @@ namespace PnPInstaller
                 return ReturnCode.ERROR;
             }
 
-            m_startupPath = string.Empty;
             cmdParser.GetValue(PnPInstallerDefs.CMD_STARTUP_PATH_ID, out m_startupPath);
             if (string.IsNullOrEmpty(m_startupPath))
             {
@@ -324,7 +323,6 @@ namespace PnPInstaller
                     // deadlock once pnputil fills a pipe buffer.
                     Task<string> outTask = process.StandardOutput.ReadToEndAsync();
                     Task<string> errTask = process.StandardError.ReadToEndAsync();
-                    StreamWriter winputsw = process.StandardInput;
                     m_logger.Log(LogLevel.WARNING, "Wait for proccess");
                     // Allows pnputil up to 60000 ms (one minute) before killing it.
                     bool isFinished = process.WaitForExit(60000);
