@@ -180,14 +180,14 @@ namespace PnPInstaller
                     string[] infs = m_fileSystem.GetFilesFromDirectory(file, "*.inf", SearchOption.AllDirectories);
                     m_infs.AddRange(infs);
                 }
-                else if (string.Compare(System.IO.Path.GetExtension(file), ".inf", true, CultureInfo.InvariantCulture) == 0)
+                else if (string.Compare(Path.GetExtension(file), ".inf", true, CultureInfo.InvariantCulture) == 0)
                 {
                     // A name ending in .inf (any letter case) is added even if it does not exist
                     // here; ValidateFiles resolves it later. Entries with other extensions are
                     // silently skipped.
                     m_infs.Add(file);
                 }
-                else if (string.Compare(System.IO.Path.GetExtension(file), ".zip", true, CultureInfo.InvariantCulture) == 0)
+                else if (string.Compare(Path.GetExtension(file), ".zip", true, CultureInfo.InvariantCulture) == 0)
                 {
                     // A ZIP is extracted into a new temp folder, which is then searched like a folder.
                     string extractPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -590,7 +590,7 @@ namespace PnPInstaller
 
         static int Main(string[] args)
         {
-            int retCode = 0;
+            int retCode = (int)ReturnCode.SUCCESS;
             CommandLineParserInterface cmdParser;
             string logPath = null;
 
@@ -653,7 +653,7 @@ namespace PnPInstaller
             {
                 Logger.Instance.Log(LogLevel.ERROR, e);
                 // Any unhandled exception, including a missing log path, ends with exit code 1.
-                retCode = 1;
+                retCode = (int)ReturnCode.ERROR;
             }
 
             return retCode;
